@@ -1,0 +1,6 @@
+namespace EvtaBex
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
