@@ -14,7 +14,8 @@ namespace EvtaBex
 
         private static PerformanceCounter? _cpuCounter;
         private static PerformanceCounter? _ramAvailableCounter;
-        private static string _gpuName = "";
+        // Nome da GPU lido na varredura do início
+        internal static string GpuName { get; private set; } = "";
         private static double _totalRamGb;
 
         // Faixas de GPU (pelo nome) e o FPS base de cada uma
@@ -45,8 +46,8 @@ namespace EvtaBex
 
         public static string GetGPUName()
         {
-            _gpuName = QueryWmi("Win32_VideoController", "Name") ?? "GPU não identificada";
-            return _gpuName;
+            GpuName = QueryWmi("Win32_VideoController", "Name") ?? "GPU não identificada";
+            return GpuName;
         }
 
         public static string GetTotalRAM()
@@ -104,7 +105,7 @@ namespace EvtaBex
 
         public static string EstimateFPS()
         {
-            string gpu = _gpuName.ToUpperInvariant();
+            string gpu = GpuName.ToUpperInvariant();
             // GPU integrada ou desconhecida fica na faixa mais baixa
             int baseFps = GpuTiers.FirstOrDefault(t => t.names.Any(gpu.Contains)).fps;
             if (baseFps == 0) baseFps = 60;
