@@ -275,15 +275,19 @@ namespace EvtaBex
                 string psAppPath = appPath.Replace("'", "''");
                 string psCommand = $"-NoProfile -ExecutionPolicy Bypass -Command \"$WshShell = New-Object -comObject WScript.Shell; $Shortcut = $WshShell.CreateShortcut('{psShortcutPath}'); $Shortcut.TargetPath = '{psAppPath}'; $Shortcut.IconLocation = '{psAppPath}'; $Shortcut.Save()\"";
                 
-                // The process is not waited on, so the success message that follows only reflects
-                // that PowerShell was launched.
-                Process.Start(new ProcessStartInfo
+                using var process = Process.Start(new ProcessStartInfo
                 {
                     FileName = "powershell",
                     Arguments = psCommand,
                     CreateNoWindow = true,
                     UseShellExecute = false
                 });
+                process?.WaitForExit();
+                if (process == null || process.ExitCode != 0 || !File.Exists(shortcutPath))
+                {
+                    System.Windows.MessageBox.Show("Não foi possível criar o atalho na Área de Trabalho.", "Erro", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
 
                 System.Windows.MessageBox.Show("Atalho criado com sucesso na sua Área de Trabalho!", "Atalho Criado", MessageBoxButton.OK, MessageBoxImage.Information);
             }
