@@ -187,7 +187,7 @@ namespace EvtaBex
         {
             // The restore runs through the window's dispatcher, so it touches WPF elements on the
             // UI thread whichever thread raises the tray event.
-            this.Dispatcher.Invoke(new Action(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 this.Show();
                 this.WindowState = WindowState.Normal;
@@ -196,7 +196,7 @@ namespace EvtaBex
                 {
                     _trayIcon.Visible = false;
                 }
-            }));
+            });
         }
 
 
